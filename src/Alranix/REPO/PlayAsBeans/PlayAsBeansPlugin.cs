@@ -181,6 +181,14 @@ namespace Alranix.REPO.PlayAsBeans
                     Log?.LogDebug($"Disabled {disabled} renderers under avatar root to preserve rig bones.");
                 }
 
+                // This is the first renderer in hierarchy order, which may be one of the
+                // decorations that was left enabled. It is looked up before the capsule exists, so
+                // that it is never the capsule's own. Its material and layer give the capsule the
+                // look and camera culling of the avatar mesh.
+                var firstRenderer = pav.meshParent != null
+                    ? pav.meshParent.GetComponentsInChildren<Renderer>(true).FirstOrDefault()
+                    : pav.GetComponentsInChildren<Renderer>(true).FirstOrDefault();
+
                 // The capsule is created after the original renderers are turned off, so its own
                 // renderer is never caught by that loop.
                 var go = GameObject.CreatePrimitive(PrimitiveType.Capsule);
@@ -194,13 +202,6 @@ namespace Alranix.REPO.PlayAsBeans
                 // player's own physics.
                 var col = go.GetComponent<Collider>();
                 if (col != null) UnityEngine.Object.Destroy(col);
-
-                // This is the first renderer in hierarchy order, which may be one of the
-                // decorations that was left enabled. Its material and layer give the capsule the
-                // look and camera culling of the avatar mesh.
-                var firstRenderer = pav.meshParent != null
-                    ? pav.meshParent.GetComponentsInChildren<Renderer>(true).FirstOrDefault()
-                    : pav.GetComponentsInChildren<Renderer>(true).FirstOrDefault();
 
                 var capRenderer = go.GetComponent<Renderer>();
                 if (firstRenderer != null && capRenderer != null)
