@@ -9,7 +9,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public enum PrimitiveType { Capsule = 1 }
 
@@ -188,7 +188,7 @@ namespace UnityEngine
         internal static readonly List<GameObject> objects = new List<GameObject>();
         internal static readonly List<Invocation> invokes = new List<Invocation>();
 
-        public static float time { get; private set; }
+        internal static float time { get; private set; }
 
         // Runs count frames of deltaTime simulated seconds: Start on each active behaviour not yet
         // started, then the Invoke calls that are due.
