@@ -39,7 +39,7 @@ foreach (var root in avatars.Select(a => a.transform).Append(deathHead.transform
     foreach (var t in root.GetComponentsInChildren<Transform>(true))
     {
         var r = t.GetComponent<Renderer>();
-        Console.WriteLine($"{new string(' ', 2 * (PathOf(t).Count(c => c == '/') - PathOf(root).Count(c => c == '/')))}{t.name} active={t.gameObject.activeSelf} pos={t.localPosition} scale={t.localScale}"
+        Console.WriteLine($"{new string(' ', 2 * (Depth(t) - Depth(root)))}{t.name} active={t.gameObject.activeSelf} pos={t.localPosition} scale={t.localScale}"
             + (r == null ? "" : $" renderer={(r.enabled ? "on" : "off")} material={r.sharedMaterial?.name}"));
     }
 }
@@ -73,5 +73,7 @@ static Renderer Part(Transform parent, string name)
     renderer.sharedMaterial = new Material { name = name + "Material" };
     return renderer;
 }
+
+static int Depth(Transform t) => t.parent == null ? 0 : Depth(t.parent) + 1;
 
 static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
