@@ -62,6 +62,7 @@ static PlayerAvatarVisuals Avatar(string name, bool isMine, bool isMenu)
     visuals.meshParent = new GameObject("Mesh").transform;
     visuals.meshParent.SetParent(go.transform, false);
     foreach (var part in new[] { "Body", "Eyes", "HeadDecorations" }) Part(visuals.meshParent, part);
+    Part(visuals.meshParent.Find("HeadDecorations"), "Hat");
     return visuals;
 }
 

@@ -111,14 +111,12 @@ namespace UnityEngine
 
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
 
-        public T GetComponentInParent<T>()
+        public T[] GetComponentsInParent<T>(bool includeInactive)
         {
+            var found = new List<T>();
             for (var t = transform; t != null; t = t.parent)
-            {
-                var c = t.GetComponent<T>();
-                if (c != null) return c;
-            }
-            return default;
+                if (includeInactive || t.gameObject.activeInHierarchy) found.AddRange(t.gameObject.components.OfType<T>());
+            return found.ToArray();
         }
     }
 

@@ -64,7 +64,7 @@ namespace PlayAsBeansTests
             pav.meshParent = new GameObject("Mesh").transform;
             pav.meshParent.SetParent(go.transform, false);
             Part(pav.meshParent, "Body", layer: 5);
-            Part(pav.meshParent, "HeadDecorations");
+            Part(Part(pav.meshParent, "HeadDecorations").transform, "Hat");
             Part(pav.meshParent, "WorldDecorationFollower");
             return pav;
         }
@@ -101,7 +101,7 @@ namespace PlayAsBeansTests
             Scene.Frames(1);
 
             var renderers = pav.meshParent.GetComponentsInChildren<Renderer>(true);
-            Assert.Equal(new[] { false, true, true }, renderers.Select(r => r.enabled));
+            Assert.Equal(new[] { false, true, true, true }, renderers.Select(r => r.enabled));
             var capsule = pav.transform.Find("AlranixCapsule");
             Assert.Equal(new Vector3(-0.01f, 1.1f, 0.019f), capsule.localPosition);
             Assert.Equal(new Vector3(0.8f, 1.0f, 0.8f), capsule.localScale);
@@ -109,13 +109,14 @@ namespace PlayAsBeansTests
             Assert.Same(renderers[0].sharedMaterial, capsule.GetComponent<Renderer>().sharedMaterial);
             Assert.Equal(5, capsule.gameObject.layer);
             var rig = pav.transform.Find("AlranixCapsuleRig");
-            Assert.Equal(new[] { -0.2f, 0.2f, 0.7f, 1.0f }, new[] { "CapHip", "CapBody", "CapNeck", "CapHead" }.Select(n => rig.Find(n).localPosition.y));
+            Assert.Equal(new[] { -0.2f, 0.2f, 0.7f }, new[] { "CapHip", "CapBody", "CapNeck" }.Select(n => rig.Find(n).localPosition.y));
+            Assert.Equal(2.05f, rig.Find("CapHead").localPosition.y, 5);
 
             capsule.localPosition = Vector3.zero;
             rig.Find("CapHead").localPosition = Vector3.zero;
             PlayAsBeansPlugin.TryApplyCapsule(pav);
             Assert.Equal(1.1f, capsule.localPosition.y);
-            Assert.Equal(1.0f, rig.Find("CapHead").localPosition.y);
+            Assert.Equal(2.05f, rig.Find("CapHead").localPosition.y, 5);
             Assert.Single(pav.GetComponentsInChildren<Transform>(true), t => t.name == "AlranixCapsule");
             Assert.Single(pav.GetComponentsInChildren<Transform>(true), t => t.name == "CapHead");
         }
@@ -126,10 +127,11 @@ namespace PlayAsBeansTests
             var bare = new GameObject("Bare") { layer = 9 }.AddComponent<PlayerAvatarVisuals>();
             var meshless = new GameObject("Meshless").AddComponent<PlayerAvatarVisuals>();
             var body = Part(meshless.transform, "Body", layer: 4);
+            var hat = Part(Part(meshless.transform, "HeadDecorations").transform, "Hat");
             Load();
             Scene.Frames(1);
 
-            Assert.False(body.enabled);
+            Assert.Equal((false, true), (body.enabled, hat.enabled));
             Assert.Equal(4, meshless.transform.Find("AlranixCapsule").gameObject.layer);
             Assert.Same(body.sharedMaterial, meshless.transform.Find("AlranixCapsule").GetComponent<Renderer>().sharedMaterial);
             Assert.Equal(9, bare.transform.Find("AlranixCapsule").gameObject.layer);
@@ -185,7 +187,7 @@ namespace PlayAsBeansTests
 
             Assert.All(avatars, pav => Assert.Equal(new Vector3(-0.01f, 2f, 0.019f), pav.transform.Find("AlranixCapsule").localPosition));
             Assert.All(avatars, pav => Assert.Equal(new Vector3(0.8f, 0.69f, 0.8f), pav.transform.Find("AlranixCapsule").localScale));
-            Assert.Equal(0.1f, PlayAsBeansPlugin.CfgHeadPad);
+            Assert.All(avatars, pav => Assert.Equal(2.79f, pav.transform.Find("AlranixCapsuleRig/CapHead").localPosition.y, 5));
             Assert.Equal(3, _log.ToString().Split('\n').Count(line => line.Contains("Applied config to 2 avatars.")));
         }
 

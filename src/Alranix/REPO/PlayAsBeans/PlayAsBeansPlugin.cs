@@ -165,7 +165,7 @@ namespace Alranix.REPO.PlayAsBeans
                     int disabled = 0;
                     foreach (var r in pav.meshParent.GetComponentsInChildren<Renderer>(true))
                     {
-                        bool isDeco = r.transform.name == "HeadDecorations" || r.transform.name == "WorldDecorationFollower" || r.transform.GetComponentInParent<Transform>()?.name == "HeadDecorations";
+                        bool isDeco = r.transform.name == "HeadDecorations" || r.transform.name == "WorldDecorationFollower" || r.transform.GetComponentsInParent<Transform>(true).Any(t => t.name == "HeadDecorations");
                         if (!isDeco) { r.enabled = false; disabled++; }
                     }
                     Log?.LogDebug($"Disabled {disabled} renderers under meshParent to preserve rig bones.");
@@ -175,7 +175,7 @@ namespace Alranix.REPO.PlayAsBeans
                     int disabled = 0;
                     foreach (var r in pav.GetComponentsInChildren<Renderer>(true))
                     {
-                        bool isDeco = r.transform.name == "HeadDecorations" || r.transform.name == "WorldDecorationFollower" || r.transform.GetComponentInParent<Transform>()?.name == "HeadDecorations";
+                        bool isDeco = r.transform.name == "HeadDecorations" || r.transform.name == "WorldDecorationFollower" || r.transform.GetComponentsInParent<Transform>(true).Any(t => t.name == "HeadDecorations");
                         if (!isDeco) { r.enabled = false; disabled++; }
                     }
                     Log?.LogDebug($"Disabled {disabled} renderers under avatar root to preserve rig bones.");
@@ -381,7 +381,9 @@ namespace Alranix.REPO.PlayAsBeans
             if (hip != null) { hip.localPosition = new Vector3(0.0f, baseHip, 0f); hip.localRotation = Quaternion.identity; hip.localScale = Vector3.one; }
             if (body != null) { body.localPosition = new Vector3(0.0f, baseBody, 0f); body.localRotation = Quaternion.identity; body.localScale = Vector3.one; }
             if (neck != null) { neck.localPosition = new Vector3(0.0f, baseNeck, 0f); neck.localRotation = Quaternion.identity; neck.localScale = Vector3.one; }
-            if (head != null) { head.localPosition = new Vector3(0.0f, baseHead, 0f); head.localRotation = Quaternion.identity; head.localScale = Vector3.one; }
+            // The head sits at the capsule's top (its centre plus half its 2 m height, scaled),
+            // moved by the head pad.
+            if (head != null) { head.localPosition = new Vector3(0.0f, CfgOffsetY + baseHead * CfgScaleY + CfgHeadPad, 0f); head.localRotation = Quaternion.identity; head.localScale = Vector3.one; }
 
             return rig;
         }
