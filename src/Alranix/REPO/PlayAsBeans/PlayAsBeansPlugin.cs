@@ -10,11 +10,7 @@ using UnityEngine;
 
 namespace Alranix.REPO.PlayAsBeans
 {
-    /// <summary>
-    /// The attribute takes literal strings, so these values must be kept equal to the constants
-    /// below by hand.
-    /// </summary>
-    [BepInPlugin("alranix.repo.playasbeans", "PlayAsBeans", "1.4.3")]
+    [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     public class PlayAsBeansPlugin : BaseUnityPlugin
     {
         public const string PluginGuid = "alranix.repo.playasbeans";
@@ -460,7 +456,7 @@ namespace Alranix.REPO.PlayAsBeans
             if (_mhTries >= _mhMaxTries)
             {
                 CancelInvoke(nameof(TryPatchMoreHead));
-                Log.LogInfo("MoreHead not detected after 5 checks; integration disabled.");
+                Log.LogInfo($"MoreHead not detected after {_mhMaxTries} checks; integration disabled.");
                 return;
             }
 
