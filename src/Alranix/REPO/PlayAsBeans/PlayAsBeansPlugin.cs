@@ -303,11 +303,7 @@ namespace Alranix.REPO.PlayAsBeans
 
                 // Create anchor children once per rig (stable references)
                 foreach (var name in new[] { "CapHip", "CapBody", "CapNeck", "CapHead" })
-                {
-                    var go = new GameObject(name);
-                    var t = go.transform;
-                    t.SetParent(capsuleRig, false);
-                }
+                    new GameObject(name).transform.SetParent(capsuleRig, false);
             }
 
             // Current capsule scale (uniform assumption)
@@ -354,11 +350,7 @@ namespace Alranix.REPO.PlayAsBeans
                 rig.localScale = Vector3.one; // Ensure uniform anchor space
 
                 foreach (var name in new[] { "CapHip", "CapBody", "CapNeck", "CapHead" })
-                {
-                    var go = new GameObject(name);
-                    var t = go.transform;
-                    t.SetParent(rig, false);
-                }
+                    new GameObject(name).transform.SetParent(rig, false);
             }
 
             Transform hip = rig.Find("CapHip");
@@ -433,7 +425,7 @@ namespace Alranix.REPO.PlayAsBeans
                     if (capsule == null) continue;
                     capsule.localPosition = new Vector3(CfgOffsetX, CfgOffsetY, CfgOffsetZ);
                     capsule.localScale = new Vector3(CfgScaleX, CfgScaleY, CfgScaleZ);
-                    var anchorRig = EnsureAnchorsAtRoot(pav.transform);
+                    EnsureAnchorsAtRoot(pav.transform);
                     ApplyLocalFirstPersonHiding(pav);
                 }
                 Log?.LogInfo($"Applied config to {all.Length} avatars.");
@@ -469,7 +461,7 @@ namespace Alranix.REPO.PlayAsBeans
                 // patch error stops polling for good.
                 if (decoType == null) return; // Not there yet, try again later
 
-                var target = AccessTools.Method(decoType, "GetDecorationParentNodes", new System.Type[] { typeof(Transform) });
+                var target = AccessTools.Method(decoType, "GetDecorationParentNodes", new[] { typeof(Transform) });
                 if (target == null) { CancelInvoke(nameof(TryPatchMoreHead)); return; }
 
                 // The method is found by nameof and public static binding, so renaming or making
